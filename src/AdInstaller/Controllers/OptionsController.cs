@@ -5,7 +5,6 @@ using Microsoft.Win32;
 using MsiAppInstaller.Models;
 using Sp.Agent.Distributor;
 using System;
-using static MsiAppInstaller.UiUtilities;
 
 namespace MsiAppInstaller.Controllers
 {

@@ -42,6 +42,12 @@ namespace MsiAppInstaller.Models
                         session.Log($"ZalbeTro DOCK : Configuration file directory : {configDirectory}");
                     }
 
+                    if (DockConfiguration != null)
+                    {
+                        DockConfiguration.SetDockAppearanceAndBehaviourSettings(session);
+                        DockConfiguration.SetNetworkLicensePathAndRegister(session);
+                    }
+
                     if (DockAppOptions != null)
                         DockAppOptions.ProceedDockAppOptions(session, configDirectory); // to install apps
 

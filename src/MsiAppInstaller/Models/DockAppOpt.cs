@@ -27,6 +27,7 @@ namespace MsiAppInstaller.Models
                     session.Log(string.Format("ZalbeTro DOCK : Reading tools for additional installation"));
                 InstallToolsFromList(session, directory);
             }
+            SetVisibleInFavoritesAndRibbonMenu(session, directory);
         }
 
         private void SetVisibleInFavoritesAndRibbonMenu(Session session, string directory)

@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Deployment.WindowsInstaller;
 using Sp.Agent;
-using Sp.Agent.Exceptions;
 using Sp.Agent.Runtime;
 
 namespace MsiAppInstaller.Services

@@ -79,7 +79,7 @@ namespace MsiAppInstaller.Services
             RegistryUtils.CreateUpdateValueKey(rootSoftwareKey, "Version", app.Version.ToString());
             RegistryUtils.CreateUpdateValueKey(rootSoftwareKey, "Status", app.Status.ToString());
             RegistryUtils.CreateUpdateValueKey(rootSoftwareKey, "AppCommerceType", app.AppCommerceType.ToString());
-            RegistryUtils.CreateUpdateValueKey(rootSoftwareKey, "AppConfiguration", app.AppLocation);
+            RegistryUtils.CreateUpdateValueKey(rootSoftwareKey, "AppConfiguration", app.AppConfigLocation);
             RegistryUtils.CreateUpdateValueKey(rootSoftwareKey, "AssemblyName", app.AssemblyName);
             RegistryUtils.CreateUpdateValueKey(rootSoftwareKey, "IsVisibleInAppWindow", app.IsVisibleInAppWindow.ToString());
             RegistryUtils.CreateUpdateValueKey(rootSoftwareKey, "RevitToolbarIsVisible", app.IsVisibleInRevitRibbon.ToString());
@@ -119,7 +119,7 @@ namespace MsiAppInstaller.Services
                         {
                             try
                             {
-                                RegistryKey registryPathToRegistryKey = registryPathToKeysKey.OpenSubKey(registryPathToKeysKeyName);
+                                RegistryKey registryPathToRegistryKey = registryPathToKeysKey.OpenSubKey(registryPathToKeysKeyName, true);
                                 string appName = RegistryUtils.RetrieveRegisterValue(registryPathToRegistryKey, "AppName");
                                 if (!string.IsNullOrWhiteSpace(appName))
                                 {

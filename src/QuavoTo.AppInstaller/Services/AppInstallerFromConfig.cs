@@ -4,7 +4,6 @@ using Ac.Utilities;
 using Microsoft.Deployment.WindowsInstaller;
 using MsiAppInstaller.Models;
 using MsiAppInstaller.Models.Appstore;
-using MsiAppInstaller.Services.Api;
 using MsiAppInstaller.Utils;
 using System;
 using System.Collections.Generic;

@@ -1,0 +1,8 @@
+namespace Ac.Dock.Api.Model.Apps
+{
+    public enum AppCommercialType
+    {
+        Free,
+        Commercial
+    }
+}

@@ -1,0 +1,10 @@
+namespace Ac.Dock.Api.Model.Apps
+{
+    public enum ToolGroup
+    {
+        General,
+        Architecture,
+        Structure,
+        Mep
+    }
+}
