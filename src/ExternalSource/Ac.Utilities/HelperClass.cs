@@ -6,11 +6,11 @@ namespace Ac.Utilities
     public static class HelperClass
     {
         /// <summary>
-        /// The file of this assembly.
+        /// The file this assembly was loaded from.
         /// </summary>
         public static Uri GetAssemblyPath()
         {
-            return new Uri(typeof(HelperClass).Assembly.Location);
+            return new Uri(typeof(HelperClass).Assembly.CodeBase);
         }
 
         /// <summary>
@@ -18,7 +18,7 @@ namespace Ac.Utilities
         /// </summary>
         public static Uri GetInstallLocation()
         {
-            return new Uri(Path.GetDirectoryName(typeof(HelperClass).Assembly.Location) + Path.DirectorySeparatorChar);
+            return new Uri(Path.GetDirectoryName(GetAssemblyPath().LocalPath) + Path.DirectorySeparatorChar);
         }
     }
 }
