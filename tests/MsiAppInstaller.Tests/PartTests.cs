@@ -91,7 +91,7 @@ namespace MsiAppInstaller.Tests
         public void InstallInfo_IsSavedAndLoadedBack()
         {
             Assert.Null(InstallInfo.Load(Folder, true, out var location));
-            Assert.Equal(Path.Combine(Folder, InstallInfo.RegistryFileName), location);
+            Assert.Equal(Path.Combine(Folder, "RegistryInstallInfo.xml"), location);
             var info = new InstallInfo();
             info.UsedRootRegistryKeys.Add("Software");
             info.AddedRegistryKeys.Add("guid-a");

@@ -6,11 +6,10 @@ namespace Ac.Dock.AppRemover.Model
         public const string Owner = "Ixvira";
         public const string LauncherName = "SmartRevit";
         public const string Apps = "Apps";
-        public const string RevitVersion = "2017";
 
         /// <summary>
         /// The key that holds a key for each app of the current Revit version.
         /// </summary>
-        public const string PathToKeys = Software + @"\" + Owner + @"\" + LauncherName + @"\" + Apps + @"\" + RevitVersion;
+        public const string PathToKeys = Software + @"\" + Owner + @"\" + LauncherName + @"\" + Apps + @"\2017";
     }
 }

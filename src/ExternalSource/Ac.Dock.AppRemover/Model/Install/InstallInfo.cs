@@ -9,8 +9,8 @@ namespace Ac.Dock.AppRemover.Model.Install
     /// </summary>
     public class InstallInfo
     {
-        public const string FileName = "InstallInfo.xml";
-        public const string RegistryFileName = "RegistryInstallInfo.xml";
+        private const string FileName = "InstallInfo.xml";
+        private const string RegistryFileName = "RegistryInstallInfo.xml";
 
         public List<string> UsedRootRegistryKeys { get; set; } = new List<string>();
 
