@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using AppStore;
 using Ac.Dock.Api.Model.Apps;
 using Microsoft.Win32;
@@ -11,13 +12,15 @@ namespace MsiAppInstaller.Tests
 {
     public class StoreJobTests : TestData
     {
-        private const string Installers = "http://appstore.dockstore.example/apps/";
+        private const string Installers = "https://appstore.dockstore.example/apps/";
         private readonly AppStoreServer _store;
 
         public StoreJobTests()
         {
             _store = new AppStoreServer(Path.Combine(Folder, "store"));
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", _store.Start());
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors)
+                => errors == SslPolicyErrors.None || certificate.Equals(_store.CertificateFor(((WebRequest)sender).RequestUri.Host));
             Publish("appstore.dockstore.example/2014/t4rAppSourceNewDock.xml", StoreDocument(
                 new[] { "AppShortName=alpha", "AppGUID=guid-a", "AppName=Alpha", "OnlyCommercial=true", "AppCommerceType=Commercial" },
                 new[] { "AppShortName=beta", "AppGUID=guid-b", "AppName=Beta" },
@@ -29,6 +32,8 @@ namespace MsiAppInstaller.Tests
                 new[] { "AppShortName=alpha", "AppName=Alpha", "InstallerUrl=" + Installers + "Alpha.msi" }));
             Publish("api.dockstore.example/v1/products/dock/autoinstall/2017/KEYB", StoreDocument(
                 new[] { "AppShortName=beta", "AppName=Beta", "InstallerUrl=" + Installers + "Beta.msi" }));
+            Publish("api.dockstore.example/v1/products/dock/autoinstall/2017/KEYG", StoreDocument(
+                new[] { "AppShortName=gamma", "AppName=Gamma", "InstallerUrl=" + Installers + "Gamma.msi" }));
         }
 
         private void Publish(string path, string text)
@@ -51,11 +56,13 @@ namespace MsiAppInstaller.Tests
             BuildApp("Alpha", "17.2.5", installers);
             BuildApp("Beta", "17.1.0", installers);
 
-            CustomActions.InstallAppsFromStore(NewSession("ORIGINALDATABASE=" + Path.Combine(Folder, "Dock_2017_KEYA_KEYB_KEYC.msi")));
+            CustomActions.InstallAppsFromStore(NewSession("ORIGINALDATABASE=" + Path.Combine(Folder, "Dock_2017_KEYA_KEYB_KEYC_KEYG.msi")));
 
             Assert.Equal("Alpha", Value(RegistryHive.CurrentUser, $@"Apps\2017\{AppGuid("Alpha")}", "AppName"));
             Assert.Equal("Beta", Value(RegistryHive.CurrentUser, $@"Apps\2017\{AppGuid("Beta")}", "AppName"));
             Assert.True(File.Exists(Path.Combine(UserRoot, "Alpha", "17.2.5", "Alpha", "bin", "Alpha.dll")));
+            // Gamma's installer is not on the store: its failed download is not taken as an app
+            Assert.DoesNotContain("App downloaded successfully Gamma", Log.ToString());
         }
 
         [Fact]

@@ -49,6 +49,7 @@ namespace MsiAppInstaller.Tests
         public virtual void Dispose()
         {
             WebRequest.DefaultWebProxy = null;
+            ServicePointManager.ServerCertificateValidationCallback = null;
             Directory.Delete(Folder, true);
         }
 

@@ -496,6 +496,7 @@ namespace MsiAppInstaller.Services
                     _downloadedApp = $"Downloading {app.AppName}";
                     StatusMessage(_session, _downloadedApp, InstallMessage.ActionData);                    
                     webClient.DownloadProgressChanged += HandleDownloadProgress;
+                    webClient.DownloadFileCompleted += (sender, args) => { if (args.Error != null || args.Cancelled) app.InstallTempFilePath = null; };
                     webClient.DownloadFileCompleted += HandleDownloadComplete;
                     var syncObject = new object();
                     app.InstallTempFilePath = destinationFilePath;

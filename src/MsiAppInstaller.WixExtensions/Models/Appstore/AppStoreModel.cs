@@ -110,7 +110,7 @@ namespace MsiAppInstaller.Models.Appstore
         public static AvailableApps GetAvailableApps(string revitVersion, string key, Session session)
         {
             AppStoreSource answer = null;
-            string appsSourceURL = string.Format("http://api.dockstore.example/v1/products/dock/autoinstall/{0}/{1}", revitVersion, key);
+            string appsSourceURL = string.Format("https://api.dockstore.example/v1/products/dock/autoinstall/{0}/{1}", revitVersion, key);
 
             try
             {
@@ -170,7 +170,7 @@ namespace MsiAppInstaller.Models.Appstore
         public static AppStoreSource GetAppSourceFromFtp()
         {
             AppStoreSource answer = null;
-            string appsSourceURL = "http://appstore.dockstore.example/2014/t4rAppSourceNewDock.xml";
+            string appsSourceURL = "https://appstore.dockstore.example/2014/t4rAppSourceNewDock.xml";
 
             try
             {
@@ -195,7 +195,7 @@ namespace MsiAppInstaller.Models.Appstore
         public static AppStoreSource GetAppSourceFromServer()
         {
             AppStoreSource answer = null;
-            string appsSourceURL = "http://api.dockstore.example/v1/products/dock/list";
+            string appsSourceURL = "https://api.dockstore.example/v1/products/dock/list";
 
             try
             {
