@@ -1,6 +1,5 @@
 using Ac.Utilities;
 using Microsoft.Deployment.WindowsInstaller;
-using MsiAppInstaller.Models;
 using MsiAppInstaller.Services;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using MsiAppInstaller;
 
 namespace MsiAppInstaller.Models
 {

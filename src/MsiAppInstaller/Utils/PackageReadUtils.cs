@@ -135,9 +135,9 @@ namespace MsiAppInstaller.Utils
         {
             try
             {
-                var length = currentComponent.Parameters.Find(x => x.Key == parameterName);
-                if (length != null)
-                    return length.Value;
+                var parameter = currentComponent.Parameters.Find(x => x.Key == parameterName);
+                if (parameter != null)
+                    return parameter.Value;
             }
             catch
             {
@@ -146,13 +146,13 @@ namespace MsiAppInstaller.Utils
             return "";
         }
 
-        public static string GetParameterFromPackage(Package currentComponent, string parameterName)
+        public static string GetParameterFromPackage(Package currentPackage, string parameterName)
         {
             try
             {
-                var length = currentComponent.Parameters.Find(x => x.Key == parameterName);
-                if (length != null)
-                    return length.Value;
+                var parameter = currentPackage.Parameters.Find(x => x.Key == parameterName);
+                if (parameter != null)
+                    return parameter.Value;
             }
             catch
             {

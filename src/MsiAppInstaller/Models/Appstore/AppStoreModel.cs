@@ -251,7 +251,7 @@ namespace MsiAppInstaller.Models.Appstore
 
         private static HttpWebResponse PostRequestAndGetResponse(string storeUrl)
         {
-            HttpWebRequest requestReduest = (HttpWebRequest)WebRequest.Create(storeUrl);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(storeUrl);
 
             try
             {
@@ -259,7 +259,7 @@ namespace MsiAppInstaller.Models.Appstore
                 {
                     System.Net.WebProxy wp = new WebProxy(System.Net.WebRequest.DefaultWebProxy.GetProxy(new Uri(storeUrl)), false);
                     wp.Credentials = CredentialCache.DefaultNetworkCredentials;
-                    requestReduest.Proxy = wp;
+                    request.Proxy = wp;
                 }
             }
             catch
@@ -267,13 +267,13 @@ namespace MsiAppInstaller.Models.Appstore
 
             }
 
-            requestReduest.KeepAlive = false;
-            requestReduest.ProtocolVersion = HttpVersion.Version10;
-            requestReduest.ServicePoint.ConnectionLimit = 1;
+            request.KeepAlive = false;
+            request.ProtocolVersion = HttpVersion.Version10;
+            request.ServicePoint.ConnectionLimit = 1;
 
-            requestReduest.Method = "GET";
+            request.Method = "GET";
 
-            return (HttpWebResponse)requestReduest.GetResponse();
+            return (HttpWebResponse)request.GetResponse();
         }
 
         // Appes
