@@ -60,7 +60,7 @@ namespace Microsoft.Deployment.WindowsInstaller
         }
     }
 
-    public class View
+    public class View : IDisposable
     {
         private static readonly Regex Query = new Regex(
             @"^\s*SELECT\s+(?<columns>.+?)\s+FROM\s+`?(?<table>\w+)`?\s+WHERE\s+`?(?<column>\w+)`?\s*=\s*\?\s*$",
@@ -98,6 +98,10 @@ namespace Microsoft.Deployment.WindowsInstaller
         public Record Fetch()
         {
             return _rows.Count > 0 ? _rows.Dequeue() : null;
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

@@ -75,7 +75,7 @@ namespace Microsoft.Deployment.WindowsInstaller
         }
     }
 
-    public class Record
+    public class Record : IDisposable
     {
         private readonly object[] _fields;
 
@@ -103,6 +103,10 @@ namespace Microsoft.Deployment.WindowsInstaller
         public string GetString(int field)
         {
             return Convert.ToString(this[field]) ?? "";
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

@@ -1,7 +1,10 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using Microsoft.Win32;
+using MsiAppInstaller.Models;
 using MsiAppInstaller.Models.Appstore;
+using MsiAppInstaller.Services;
 using Sp.Agent;
 using Xunit;
 
@@ -100,6 +103,17 @@ namespace MsiAppInstaller.Tests
                 Assert.Equal("False", Value(RegistryHive.CurrentUser, $@"Apps\2017\{AppGuid(name)}", "RevitToolbarIsVisible"));
             }
             Assert.True(File.Exists(Path.Combine(UserRoot, "Beta", "17.1.0", "Beta", "bin", "Beta.dll")));
+        }
+
+        [Fact]
+        public void InstallApps_InstallsWithoutASession()
+        {
+            var msi = BuildApp("Alpha", "17.2.5");
+
+            AppInstallerFromConfig.InstallApps(false, new List<App> { new App { Name = "Alpha", FinalLocation = msi, File = "Alpha.msi" } },
+                new RegisterAppToRegistryController());
+
+            Assert.Equal("Alpha", Value(RegistryHive.CurrentUser, $@"Apps\2017\{AppGuid("Alpha")}", "AppName"));
         }
     }
 }

@@ -63,6 +63,7 @@ namespace MsiAppInstaller.Tests
             Assert.True(File.Exists(Path.Combine(UserRoot, "Alpha", "17.2.5", "Alpha", "bin", "Alpha.dll")));
             // Gamma's installer is not on the store: its failed download is not taken as an app
             Assert.DoesNotContain("App downloaded successfully Gamma", Log.ToString());
+            Assert.Contains("app search error for https://api.dockstore.example/v1/products/dock/autoinstall/2017/KEYC", Log.ToString());
         }
 
         [Fact]

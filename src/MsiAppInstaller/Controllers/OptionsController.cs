@@ -18,7 +18,7 @@ namespace MsiAppInstaller.Controllers
                 session.Log($"ZalbeTro DOCK : Extracted from local machine registry settings for Local Machine : {SettingsModel.InstallAppsInProgramData}");
             }
 
-            var registryKey = GetDockSettingsKey(false, SettingsModel.GetRegistryHive());
+            using var registryKey = GetDockSettingsKey(false, SettingsModel.GetRegistryHive());
 
             SettingsModel.RunDockOnRevitStartup = RetrieveBoolValue(registryKey, "DockDefaultVisible", SettingsModel.RunDockOnRevitStartup);
             SettingsModel.UseNetworkLicences = RetrieveBoolValue(registryKey, "UseNetworkLicences", SettingsModel.UseNetworkLicences);
@@ -45,7 +45,7 @@ namespace MsiAppInstaller.Controllers
         {
             try
             {
-                RegistryKey registryKey = GetDockSettingsKey(false, RegistryHive.LocalMachine);
+                using RegistryKey registryKey = GetDockSettingsKey(false, RegistryHive.LocalMachine);
                 if (registryKey != null)
                 {
                     SettingsModel.InstallAppsInProgramData = RetrieveBoolValue(registryKey, "InstallAppsInProgramData", SettingsModel.InstallAppsInProgramData);
@@ -144,6 +144,7 @@ namespace MsiAppInstaller.Controllers
             CreateUpdateValueKey(registryKey, "UseNetworkLicences", SettingsModel.UseNetworkLicences.ToString());
             CreateUpdateValueKey(registryKey, "StoreTabVisible", SettingsModel.StoreTabVisible.ToString());
             CreateUpdateValueKey(registryKey, "UpdateSettings", SettingsModel.UpdateActionSetting.ToString());
+            registryKey.Close();
 
 
             try
@@ -152,6 +153,7 @@ namespace MsiAppInstaller.Controllers
                 if (registryKey != null)
                 {
                     CreateUpdateValueKey(registryKey, "InstallAppsInProgramData", SettingsModel.InstallAppsInProgramData.ToString());
+                    registryKey.Close();
                 }
             }
             catch
@@ -175,7 +177,7 @@ namespace MsiAppInstaller.Controllers
                     {
                         session.Log("ZalbeTro DOCK : Setting for local machine");
                     }
-                    RegistryKey registryKey = GetDockSettingsKey(true, RegistryHive.LocalMachine, session);
+                    using RegistryKey registryKey = GetDockSettingsKey(true, RegistryHive.LocalMachine, session);
                     if (registryKey != null)
                     {
                         CreateUpdateValueKey(registryKey, "InstallAppsInProgramData", value.ToString());
@@ -205,20 +207,20 @@ namespace MsiAppInstaller.Controllers
         {
             try
             {
-                RegistryKey BaseKey = GetBaseRegisterKey(registryHive);
+                using RegistryKey BaseKey = GetBaseRegisterKey(registryHive);
                 if (BaseKey != null)
                 {
 
-                    RegistryKey Software = RetrieveCreateRegisterKey(BaseKey, RegistyConstants.Software, writable, session);
+                    using RegistryKey Software = RetrieveCreateRegisterKey(BaseKey, RegistyConstants.Software, writable, session);
                     if (Software != null)
                     {
-                        RegistryKey Vendor = RetrieveCreateRegisterKey(Software, RegistyConstants.Owner, writable, session);
+                        using RegistryKey Vendor = RetrieveCreateRegisterKey(Software, RegistyConstants.Owner, writable, session);
                         if (Vendor != null)
                         {
-                            RegistryKey dockMainSearchPath = RetrieveCreateRegisterKey(Vendor, RegistyConstants.LauncherName, writable, session);
+                            using RegistryKey dockMainSearchPath = RetrieveCreateRegisterKey(Vendor, RegistyConstants.LauncherName, writable, session);
                             if (dockMainSearchPath != null)
                             {
-                                RegistryKey revit = RetrieveCreateRegisterKey(dockMainSearchPath, AppInstallConstants.CurrentRevitVersion, writable, session);
+                                using RegistryKey revit = RetrieveCreateRegisterKey(dockMainSearchPath, AppInstallConstants.CurrentRevitVersion, writable, session);
                                 if (revit != null)
                                 {
                                     RegistryKey dock = RetrieveCreateRegisterKey(revit, "Dock", writable, session);
@@ -276,7 +278,7 @@ namespace MsiAppInstaller.Controllers
         {
             try
             {
-                var registryKey = GetDockSettingsKey(true);
+                using var registryKey = GetDockSettingsKey(true);
                 CreateUpdateValueKey(registryKey, "LastNewsDate", date.ToString());
             }
             catch
@@ -289,7 +291,7 @@ namespace MsiAppInstaller.Controllers
         {
             try
             {
-                var registryKey = GetDockSettingsKey(true);
+                using var registryKey = GetDockSettingsKey(true);
                 var dateString = RegistryUtils.RetrieveRegisterValue(registryKey, "LastNewsDate");
                 DateTime date = DateTime.Now;
                 if (DateTime.TryParse(dateString, out date))
@@ -309,7 +311,7 @@ namespace MsiAppInstaller.Controllers
         {
             try
             {
-                var registryKey = GetDockSettingsKey(true, SettingsModel.GetRegistryHive());
+                using var registryKey = GetDockSettingsKey(true, SettingsModel.GetRegistryHive());
                 CreateUpdateValueKey(registryKey, "UseNetworkLicences", useNetwork.ToString());
             }
             catch
@@ -320,19 +322,19 @@ namespace MsiAppInstaller.Controllers
 
         public static void SetStoreTabVisible(bool value)
         {
-            var baseKey = GetDockSettingsKey(true, SettingsModel.GetRegistryHive());
+            using var baseKey = GetDockSettingsKey(true, SettingsModel.GetRegistryHive());
             CreateUpdateValueKey(baseKey, "StoreTabVisible", value.ToString());
         }
 
         public static void SetUpdatePermissions(string value)
         {
-            var baseKey = GetDockSettingsKey(true, SettingsModel.GetRegistryHive());
+            using var baseKey = GetDockSettingsKey(true, SettingsModel.GetRegistryHive());
             CreateUpdateValueKey(baseKey, "UpdateSettings", value);
         }
 
         public static void SetDockDefaultVisible(bool value)
         {
-            var baseKey = GetDockSettingsKey(true, SettingsModel.GetRegistryHive());
+            using var baseKey = GetDockSettingsKey(true, SettingsModel.GetRegistryHive());
             CreateUpdateValueKey(baseKey, "DockDefaultVisible", value.ToString());
         }
 

@@ -208,7 +208,7 @@ namespace MsiAppInstaller.Services
                                         {
                                             foreach (var file in files)
                                             {
-                                                session.Log($"ZalbeTro DOCK : App Addin file found: {file}");
+                                                session?.Log($"ZalbeTro DOCK : App Addin file found: {file}");
                                                 var assemblyFile = XmlSerializerUtils.RetrieveXmlElementValue(System.Xml.XmlReader.Create(file), "Assembly");
                                                 var folder = Path.GetDirectoryName(file);
                                                 var appAssembly = Directory.GetFiles(folder, assemblyFile, SearchOption.AllDirectories);
@@ -296,9 +296,9 @@ namespace MsiAppInstaller.Services
                 using (var database = new Database(fullPathtoMSi, DatabaseOpenMode.ReadOnly))
                 {
                     string sql = "SELECT Value FROM Property WHERE Property=?";
-                    View view = database.OpenView(sql);
+                    using View view = database.OpenView(sql);
                     view.Execute(new Record(propertyName));
-                    Record rec = view.Fetch();
+                    using Record rec = view.Fetch();
                     if (rec != null)
                     {
                         result = rec.GetString(1);
@@ -334,7 +334,7 @@ namespace MsiAppInstaller.Services
                             {
                                 if (loadedApps.Apps.All(x => !string.IsNullOrWhiteSpace(x.InstallerUrl)))
                                 {
-                                    session.Log($"ZalbeTro DOCK : Install key :{key} found");
+                                    session?.Log($"ZalbeTro DOCK : Install key :{key} found");
 
                                     foreach (var appDescription in loadedApps.Apps)
                                     {
@@ -349,7 +349,7 @@ namespace MsiAppInstaller.Services
                         if (!CollectionUtils.IsNullOrEmptyIList(newApps.Apps)
                             && newApps.Apps.All(x => !string.IsNullOrWhiteSpace(x.InstallerUrl)))
                         {
-                            session.Log($"ZalbeTro DOCK : Apps download start");
+                            session?.Log($"ZalbeTro DOCK : Apps download start");
                             DownloadAndInstallApps(newApps.Apps, session);
                         }
                         else
@@ -605,7 +605,7 @@ namespace MsiAppInstaller.Services
             rec[2] = status;
             rec[3] = "Incrementing";
 
-            session.Message(installMessageEnum, rec);
+            session?.Message(installMessageEnum, rec);
         }
 
         /// <summary>
@@ -622,7 +622,7 @@ namespace MsiAppInstaller.Services
             record[2] = totalStatements;
             record[3] = 0;
 
-            session.Message(InstallMessage.Progress, record);
+            session?.Message(InstallMessage.Progress, record);
         }
 
         /// <summary>
@@ -638,7 +638,7 @@ namespace MsiAppInstaller.Services
             record[2] = progressPercentage;
             record[3] = 0;
 
-            session.Message(InstallMessage.Progress, record);
+            session?.Message(InstallMessage.Progress, record);
         }
         #endregion
     }

@@ -55,14 +55,14 @@ namespace MsiAppInstaller.Services
         private void CreateUpdateAppRegistryValues(SmartRevitAppBase app)
         {
             string registryLocation = "";
-            RegistryKey registryBaseKey = RegistryUtils.GetBaseRegisterKey(SettingsModel.GetRegistryHive());
+            using RegistryKey registryBaseKey = RegistryUtils.GetBaseRegisterKey(SettingsModel.GetRegistryHive());
             try
             {
                 if (session != null)
                     session.Log(string.Format("ZalbeTro DOCK : Registering app {0} in {1}", app.AppName, registryBaseKey.Name));
             }
             catch { }
-            RegistryKey rootSoftwareKey
+            using RegistryKey rootSoftwareKey
                 = RegistryUtils.RetrieveCreateRegisterKey(
                     RegistryUtils.RetrieveCreateRegisterKey(
                         RegistryUtils.RetrieveCreateRegisterKey(
@@ -108,8 +108,8 @@ namespace MsiAppInstaller.Services
         {
             try
             {
-                RegistryKey registryBaseKey = RegistryUtils.GetBaseRegisterKey(SettingsModel.GetRegistryHive());
-                RegistryKey registryPathToKeysKey = registryBaseKey.OpenSubKey(RegistyConstants.PathToKeys);
+                using RegistryKey registryBaseKey = RegistryUtils.GetBaseRegisterKey(SettingsModel.GetRegistryHive());
+                using RegistryKey registryPathToKeysKey = registryBaseKey.OpenSubKey(RegistyConstants.PathToKeys);
                 if (registryPathToKeysKey != null)
                 {
                     string[] registryPathToKeysKeyNames = registryPathToKeysKey.GetSubKeyNames();
@@ -119,7 +119,7 @@ namespace MsiAppInstaller.Services
                         {
                             try
                             {
-                                RegistryKey registryPathToRegistryKey = registryPathToKeysKey.OpenSubKey(registryPathToKeysKeyName, true);
+                                using RegistryKey registryPathToRegistryKey = registryPathToKeysKey.OpenSubKey(registryPathToKeysKeyName, true);
                                 string appName = RegistryUtils.RetrieveRegisterValue(registryPathToRegistryKey, "AppName");
                                 if (!string.IsNullOrWhiteSpace(appName))
                                 {

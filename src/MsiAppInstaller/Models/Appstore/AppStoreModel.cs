@@ -129,9 +129,12 @@ namespace MsiAppInstaller.Models.Appstore
                 answer = XmlSerializerUtils.DeserializeXml(xDoc.OuterXml, typeof(AppStoreSource)) as AppStoreSource;
 
             }
-            catch
+            catch (Exception ex)
             {
-
+                if (session != null)
+                {
+                    session.Log($"ERROR ZalbeTro DOCK : app search error for {appsSourceURL}:\n{ex.Message}.\nStack trace:\n{ex.StackTrace}");
+                }
             }
 
             if (answer == null)
